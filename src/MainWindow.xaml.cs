@@ -66,19 +66,32 @@ namespace ObnoNex
             UpdateAccountButton();
         }
 
+        /// <summary>
+        /// Acts on the start arguments once the window has loaded, in order on the window's
+        /// Dispatcher: registration, then revoke, then shutdown closes the window.
+        /// </summary>
         private void OnLoad(object sender, RoutedEventArgs e)
         {
-            if (((App)(Application.Current)).isRegistration)
-            {
-                if (!IsAccountRegistered())
-                {
-                    UpdateAccountButton();
+            App app = (App)(Application.Current);
 
-                    Task.Delay(100).ContinueWith((_) =>
+            Task.Delay(100).ContinueWith((_) => Dispatcher.Invoke(() =>
+            {
+                if (app.isRegistration)
+                {
+                    if (!IsAccountRegistered())
                     {
-                    });
+                        UpdateAccountButton();
+                        DeviceRegistration();
+                    }
                 }
-            }
+
+                // Registration or revoke may have closed the window already.
+                if (app.isRevoke && IsVisible)
+                    RemoveButton_Click(RemoveButton, e);
+
+                if (app.isShutdown && IsVisible)
+                    Close();
+            }));
         }
 
         /// <summary>
