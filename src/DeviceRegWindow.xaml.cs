@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
@@ -27,6 +28,10 @@ namespace ObnoNex
         public string deviceId;
         public string authuri;
         private string authSecret;
+
+        // Frees the GDI bitmap that Bitmap.GetHbitmap hands out.
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
 
         /// <summary>
         /// deviceId and authuri are public so the caller can read them after the dialog closes.
@@ -58,7 +63,7 @@ namespace ObnoNex
             barcodeWriter.Options.Width = 300;
             barcodeWriter.Options.Height = 300;
 
-            System.Drawing.Bitmap qrBitmap = barcodeWriter.Write(authuri);
+            using System.Drawing.Bitmap qrBitmap = barcodeWriter.Write(authuri);
             // Without a bitmap the image stays blank, but a code can still be checked.
             if (qrBitmap != null)
             {
@@ -89,6 +94,8 @@ namespace ObnoNex
             var bitmapSource = Imaging.CreateBitmapSourceFromHBitmap(handle, IntPtr.Zero, Int32Rect.Empty, enc);
             // Freezing makes the BitmapSource immutable and usable from any thread.
             bitmapSource.Freeze();
+            // The BitmapSource holds its own copy of the pixels.
+            DeleteObject(handle);
             return bitmapSource;
         }
 

@@ -495,14 +495,31 @@ namespace ObnoNex
 
             if(version != null)
             {
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 client.BaseAddress = new Uri("https://cdn.vendor.example");
                 // No-cache asks caches along the way not to serve a stale version.txt.
                 client.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue() { NoCache = true };
 
                 string url = "credential-provider/v" + version.ToString() + "/version.txt";
 
-                using (HttpResponseMessage response = await client.GetAsync(url))
+                HttpResponseMessage response;
+
+                // Offline, or with the update site out of reach, GetAsync throws.
+                try
+                {
+                    response = await client.GetAsync(url);
+                }
+                catch (Exception)
+                {
+                    MessageBox.Show(
+                        "Failed to connect to the update site. Please check the network connection.",
+                        "vendor.example",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Error);
+                    return;
+                }
+
+                using (response)
                 {
                     string? text = await response.Content.ReadAsStringAsync();
                     if (text != null)
