@@ -13,10 +13,7 @@ namespace ObnoNex
         {
             try
             {
-                byte[] encData_byte;
-                encData_byte = new byte[data.Length];
-
-                encData_byte = System.Text.Encoding.UTF8.GetBytes(data);
+                byte[] encData_byte = System.Text.Encoding.UTF8.GetBytes(data);
 
                 string encodedData = Convert.ToBase64String(encData_byte);
 

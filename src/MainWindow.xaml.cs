@@ -27,7 +27,7 @@ namespace ObnoNex
             InitializeComponent();
 
             string[] names =
-                Convert.ToString(WindowsIdentity.GetCurrent().Name).Split('\\');
+                WindowsIdentity.GetCurrent().Name.Split('\\');
 
             if (names != null && names.Length > 1)
             {
@@ -72,7 +72,7 @@ namespace ObnoNex
         /// </summary>
         private void OnLoad(object sender, RoutedEventArgs e)
         {
-            App app = (App)(Application.Current);
+            App app = (App)Application.Current;
 
             Task.Delay(100).ContinueWith((_) => Dispatcher.Invoke(() =>
             {
@@ -529,7 +529,7 @@ namespace ObnoNex
                         if (version.ToString().Length == text.Length &&
                             version.ToString() != text)
                         {
-                            string extra = "Current Version : " + version?.ToString() + "\n";
+                            string extra = "Current Version : " + version.ToString() + "\n";
                             extra += "New version : " + text;
 
                             if(MessageBox.Show(
