@@ -90,8 +90,8 @@ namespace ObnoNex
         {
             var handle = bitmap.GetHbitmap();
 
-            var enc = System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions();
-            var bitmapSource = Imaging.CreateBitmapSourceFromHBitmap(handle, IntPtr.Zero, Int32Rect.Empty, enc);
+            var sizeOptions = BitmapSizeOptions.FromEmptyOptions();
+            var bitmapSource = Imaging.CreateBitmapSourceFromHBitmap(handle, IntPtr.Zero, Int32Rect.Empty, sizeOptions);
             // Freezing makes the BitmapSource immutable and usable from any thread.
             bitmapSource.Freeze();
             // The BitmapSource holds its own copy of the pixels.
